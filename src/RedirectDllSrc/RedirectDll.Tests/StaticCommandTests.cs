@@ -30,5 +30,34 @@ namespace RedirectDll.Tests
 
             Assert.False(nothing.FirstLine.IsSet);
         }
+
+        [Fact]
+        public void EveryLineArrivesOnceWhenManyAreWritten()
+        {
+            const string script = "-c \"i=0; while [ $i -lt 2000 ]; do echo o$i; echo e$i 1>&2; i=$((i+1)); done\"";
+            string[] outLines = Enumerable.Range(0, 2000).Select(i => "o" + i + "\r\n").ToArray();
+            string[] errLines = Enumerable.Range(0, 2000).Select(i => "e" + i + "\r\n").ToArray();
+            Recorder output = new Recorder();
+            Recorder error = new Recorder();
+            Recorder cmdOutput = new Recorder();
+            Recorder cmdError = new Recorder();
+            RtRedirector redirector = new RtRedirector();
+            redirector.OnStdOutputData += output.OnLine;
+            redirector.OnStdErrorData += error.OnLine;
+            redirector.OnFinishedAll += output.OnFinished;
+            redirector.cmdList.Add(new Command("sh", script, cmdOutput.OnLine, cmdError.OnLine, null, null));
+            redirector.ExeCommands();
+
+            Recorder both = new Recorder();
+            RtRedirector.ExeCommand("sh", script, both.OnLine, null, both.OnFinished);
+
+            output.WaitFinished();
+            both.WaitFinished();
+            Assert.Equal(outLines, output.Lines());
+            Assert.Equal(errLines, error.Lines());
+            Assert.Equal(outLines, cmdOutput.Lines());
+            Assert.Equal(errLines, cmdError.Lines());
+            Assert.Equal(errLines.Concat(outLines).OrderBy(l => l, StringComparer.Ordinal), both.Lines().OrderBy(l => l, StringComparer.Ordinal));
+        }
     }
 }

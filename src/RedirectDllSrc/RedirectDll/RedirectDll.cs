@@ -102,7 +102,9 @@ namespace RedirectDll
                 {
                     while (stdOutputMsgQueue.Count > 0 && !stdOutputStop)
                     {
-                        string msg = stdOutputMsgQueue.Dequeue();
+                        string msg;
+                        lock (stdOutputSyncObj)
+                            msg = stdOutputMsgQueue.Dequeue();
                         
                         if (OnStdOutputData != null)
                             OnStdOutputData(this, new ConsoleInputReadEventArgs(msg + "\r\n"));
@@ -127,7 +129,9 @@ namespace RedirectDll
                 {
                     while (stdErrorMsgQueue.Count > 0 && !stdErrorStop)
                     {
-                        string msg = stdErrorMsgQueue.Dequeue();
+                        string msg;
+                        lock (stdErrorSyncObj)
+                            msg = stdErrorMsgQueue.Dequeue();
 
                         if (OnStdErrorData != null)
                             OnStdErrorData(this, new ConsoleInputReadEventArgs(msg + "\r\n"));
@@ -177,12 +181,14 @@ namespace RedirectDll
         }
         internal void OnErrorDataReceived(System.Object sender, DataReceivedEventArgs e)
         {
-            stdErrorMsgQueue.Enqueue(e.Data);
+            lock (stdErrorSyncObj)
+                stdErrorMsgQueue.Enqueue(e.Data);
             stdErrorPrtEvent.Set();
         }
         internal void OnOutputDataReceived(Object sender, DataReceivedEventArgs e)
         {
-            stdOutputMsgQueue.Enqueue(e.Data);
+            lock (stdOutputSyncObj)
+                stdOutputMsgQueue.Enqueue(e.Data);
             stdOutputPrtEvent.Set();
         }
         internal void OnProcessExited(object sender, EventArgs e)
@@ -281,7 +287,9 @@ namespace RedirectDll
                 {
                     while (stdOutputMsgQueue.Count > 0 && !stdOutputStop)
                     {
-                        string msg = stdOutputMsgQueue.Dequeue();
+                        string msg;
+                        lock (stdOutputSyncObj)
+                            msg = stdOutputMsgQueue.Dequeue();
                      
                         if (OnStdOutputData != null)
                         {
@@ -308,7 +316,9 @@ namespace RedirectDll
                 {
                     while (stdErrorMsgQueue.Count > 0 && !stdErrorStop)
                     {
-                        string msg = stdErrorMsgQueue.Dequeue();
+                        string msg;
+                        lock (stdErrorSyncObj)
+                            msg = stdErrorMsgQueue.Dequeue();
 
                         if (OnStdErrorData != null)
                         {
@@ -431,14 +441,16 @@ namespace RedirectDll
         }
         void Process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            stdErrorMsgQueue.Enqueue(e.Data);
+            lock (stdErrorSyncObj)
+                stdErrorMsgQueue.Enqueue(e.Data);
             stdErrorPrtEvent.Set();
             
             curCmd.OnErrorDataReceived(this, e);
         }
         void Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            stdOutputMsgQueue.Enqueue(e.Data);
+            lock (stdOutputSyncObj)
+                stdOutputMsgQueue.Enqueue(e.Data);
             stdOutputPrtEvent.Set();
             
             curCmd.OnOutputDataReceived(this, e);
@@ -548,7 +560,8 @@ namespace RedirectDll
         }
         static void s_Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            s_stdOutputMsgQueue.Enqueue(e.Data);
+            lock (s_stdOutputSyncObj)
+                s_stdOutputMsgQueue.Enqueue(e.Data);
             s_stdOutputPrtEvent.Set();
         }
 
@@ -607,7 +620,9 @@ namespace RedirectDll
                 {
                     while (s_stdOutputMsgQueue.Count > 0 && !s_stdOutputStop)
                     {
-                        string msg = s_stdOutputMsgQueue.Dequeue();
+                        string msg;
+                        lock (s_stdOutputSyncObj)
+                            msg = s_stdOutputMsgQueue.Dequeue();
 
                         if (userCallBackOutput != null)
                             userCallBackOutput(null, new ConsoleInputReadEventArgs(msg + "\r\n"));
