@@ -61,6 +61,10 @@ namespace RedirectDll.Tests
             redirector.OnStdOutputData += first.OnLine;
             redirector.OnFinishedAll += first.OnFinished;
             redirector.cmdList.Add(new Command("sh", "-c \"echo started; exec sleep 5\""));
+            Command next = new Command("echo", "next") { IgnoreErr = true };
+            bool nextStarted = false;
+            next.OnStart += (sender, e) => nextStarted = true;
+            redirector.cmdList.Add(next);
 
             redirector.ExeCommands();
             Assert.True(first.FirstLine.Wait(10000), "no line arrived");
@@ -68,6 +72,7 @@ namespace RedirectDll.Tests
 
             first.WaitFinished();
             Assert.NotEqual(0, first.ExitCode);
+            Assert.False(nextStarted);
 
             redirector.Reset();
             Assert.Empty(redirector.cmdList);

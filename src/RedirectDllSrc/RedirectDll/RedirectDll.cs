@@ -482,6 +482,7 @@ namespace RedirectDll
 
         public void Stop( )
         {
+            Canceled = true;
             if (Running)
                 CurRunningProcess.Kill();
 
@@ -502,7 +503,6 @@ namespace RedirectDll
 
           
 
-            Canceled = true;
         }
         
         static readonly object stdOutputSyncObj = new object();
