@@ -29,6 +29,14 @@ namespace RedirectDll.Tests
             Assert.Equal(1, output.ExitCode);
             Assert.Equal(new[] { "one\r\n", "two\r\n", "three\r\n" }, output.Lines());
             Assert.Equal(new[] { "err\r\n" }, error.Lines());
+
+            Recorder missing = new Recorder();
+            RtRedirector notFound = new RtRedirector();
+            notFound.OnFinishedAll += missing.OnFinished;
+            notFound.cmdList.Add(new Command("no-such-program", ""));
+            notFound.ExeCommands();
+            missing.WaitFinished();
+            Assert.NotEqual(0, missing.ExitCode);
         }
 
         [Fact]

@@ -29,6 +29,11 @@ namespace RedirectDll.Tests
             Assert.NotEqual(0, canceled.ExitCode);
 
             Assert.False(nothing.FirstLine.IsSet);
+
+            Recorder missing = new Recorder();
+            RtRedirector.ExeCommand("no-such-program", "", missing.OnLine, null, missing.OnFinished);
+            missing.WaitFinished();
+            Assert.NotEqual(0, missing.ExitCode);
         }
 
         [Fact]

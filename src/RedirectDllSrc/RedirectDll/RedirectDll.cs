@@ -416,7 +416,16 @@ namespace RedirectDll
             cmd.OnCmdStart(this, new ProcessStartEventArgs(p));
             CurRunningProcess = p;
             Running = true;
-            p.Start();
+            try
+            {
+                p.Start();
+            }
+            catch (Exception)
+            {
+                Running = false;
+                cmd.OnCmdFinished(this, new ConsoleFinishedEventArgs(-1));
+                return -1;
+            }
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
 
@@ -585,7 +594,19 @@ namespace RedirectDll
             _sprocess = p;
             
 
-            p.Start();
+            try
+            {
+                p.Start();
+            }
+            catch (Exception)
+            {
+                _sprocess = null;
+                s_stdOutputStopPrtThread = true;
+                s_stdOutputPrtEvent.Set();
+                if (userCallBackFinished != null)
+                    userCallBackFinished(null, new ConsoleFinishedEventArgs(-1));
+                return;
+            }
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
 
