@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using RedirectDll;
 using Xunit;
 
@@ -31,6 +32,14 @@ namespace RedirectDll.Tests
             Recorder both = new Recorder();
             Assert.Equal(7, RtRedirector.ExeCommandSync(cmd, both.OnLine));
             Assert.Equal(new[] { "err\r\n", "out\r\n" }, both.Lines().OrderBy(l => l, StringComparer.Ordinal));
+
+            // more standard error than its pipe holds, and nothing on standard output
+            Recorder flood = new Recorder();
+            Thread run = new Thread(() => RtRedirector.ExeCommandSync("sh", "-c \"i=0; while [ $i -lt 20000 ]; do echo e$i 1>&2; i=$((i+1)); done\"", null, flood.OnLine, null));
+            run.IsBackground = true;
+            run.Start();
+            Assert.True(run.Join(10000), "timed out");
+            Assert.Equal(20000, flood.Lines().Length);
         }
 
         [Fact]

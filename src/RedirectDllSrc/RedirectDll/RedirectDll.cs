@@ -706,6 +706,21 @@ namespace RedirectDll
             StreamReader stdOutput = p.StandardOutput;
             StreamReader stdError = p.StandardError;
             string curOuput = "";
+            object callBackSyncObj = new object();
+            // standard error is read on its own thread, so that neither pipe fills while the other is waited on
+            Thread stdErrorThread = new Thread(() =>
+            {
+                while (!stdError.EndOfStream)
+                {
+                    string curError = stdError.ReadLine();
+                    Console.WriteLine("RedirectDll : ExeCommandSync  ErrOutput: {0}", curError);
+
+                    lock (callBackSyncObj)
+                        if (callBackError != null)
+                            callBackError(null, new ConsoleInputReadEventArgs(curError + "\r\n"));
+                }
+            });
+            stdErrorThread.Start();
             do
             {
                
@@ -714,20 +729,13 @@ namespace RedirectDll
                     curOuput = stdOutput.ReadLine();
                     Console.WriteLine("RedirectDll : ExeCommandSync Output: {0}", curOuput);
 
-                    if (callBackOutput != null)
-                        callBackOutput(null, new ConsoleInputReadEventArgs(curOuput + "\r\n"));
-                }
-
-                if (!stdError.EndOfStream)
-                {
-                    curOuput = stdError.ReadLine();
-                    Console.WriteLine("RedirectDll : ExeCommandSync  ErrOutput: {0}", curOuput);
-
-                    if (callBackError != null)
-                        callBackError(null, new ConsoleInputReadEventArgs(curOuput + "\r\n"));
+                    lock (callBackSyncObj)
+                        if (callBackOutput != null)
+                            callBackOutput(null, new ConsoleInputReadEventArgs(curOuput + "\r\n"));
                 }
             }
-            while (!stdError.EndOfStream || !stdOutput.EndOfStream);
+            while (!stdOutput.EndOfStream);
+            stdErrorThread.Join();
            
 
             p.WaitForExit();
