@@ -49,6 +49,8 @@ namespace RedirectDll.Tests
             Command cmd = new Command("sh", "-c \"echo out; echo err >&2; exit 4\"", output.OnLine, error.OnLine, (sender, e) => started = e.CurProcess, output.OnFinished);
             cmd.OnExited += (sender, e) => exited.Set();
             RtRedirector redirector = new RtRedirector();
+            Recorder all = new Recorder();
+            redirector.OnFinishedAll += all.OnFinished;
             redirector.cmdList.Add(cmd);
 
             redirector.ExeCommands();
@@ -59,6 +61,14 @@ namespace RedirectDll.Tests
             Assert.Equal(4, output.ExitCode);
             Assert.Equal(new[] { "out\r\n" }, output.Lines());
             Assert.Equal(new[] { "err\r\n" }, error.Lines());
+
+            // the same list once more, without Reset
+            all.WaitFinished();
+            Recorder again = new Recorder();
+            cmd.OnFinished += again.OnFinished;
+            redirector.ExeCommands();
+            again.WaitFinished();
+            Assert.Equal(new[] { "out\r\n", "out\r\n" }, output.Lines());
         }
 
         [Fact]

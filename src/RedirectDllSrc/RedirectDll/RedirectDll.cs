@@ -150,6 +150,8 @@ namespace RedirectDll
         {
             if (OnStart != null)
                 OnStart(sender, e);
+            stdOutputStopPrtThread = false;
+            stdErrorStopPrtThread = false;
             if (OnStdOutputData != null)
             {
                 stdOutputPrtThread = new Thread(stdOutputPrintMsgs);
