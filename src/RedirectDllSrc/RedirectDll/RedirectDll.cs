@@ -528,7 +528,7 @@ namespace RedirectDll
         static ManualResetEventSlim s_stdOutputPrtEvent = new ManualResetEventSlim();
         
         static Thread s_stdOutputPrtThread = null;
-        static Thread s_extThread = null;
+        static Thread s_exeThread = null;
         static string s_exeName = null;
         static string s_arguments = null;
         
@@ -551,10 +551,10 @@ namespace RedirectDll
             s_stdOutputStop = false;
             
             s_stdOutputPrtThread = new Thread(s_stdOutputPrintMsgs);           
-            s_extThread = new Thread(s_rumCmd); 
+            s_exeThread = new Thread(s_runCmd); 
             
             s_stdOutputPrtThread.Start();
-            s_extThread.Start();
+            s_exeThread.Start();
         }
         public static void CancelCommand()
         {
@@ -576,7 +576,7 @@ namespace RedirectDll
             s_stdOutputPrtEvent.Set();
         }
 
-        static void s_rumCmd()
+        static void s_runCmd()
         {
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = s_exeName;
@@ -707,7 +707,7 @@ namespace RedirectDll
 
             StreamReader stdOutput = p.StandardOutput;
             StreamReader stdError = p.StandardError;
-            string curOuput = "";
+            string curOutput = "";
             object callBackSyncObj = new object();
             // standard error is read on its own thread, so that neither pipe fills while the other is waited on
             Thread stdErrorThread = new Thread(() =>
@@ -728,12 +728,12 @@ namespace RedirectDll
                
                 if (!stdOutput.EndOfStream)
                 {
-                    curOuput = stdOutput.ReadLine();
-                    Console.WriteLine("RedirectDll : ExeCommandSync Output: {0}", curOuput);
+                    curOutput = stdOutput.ReadLine();
+                    Console.WriteLine("RedirectDll : ExeCommandSync Output: {0}", curOutput);
 
                     lock (callBackSyncObj)
                         if (callBackOutput != null)
-                            callBackOutput(null, new ConsoleInputReadEventArgs(curOuput + "\r\n"));
+                            callBackOutput(null, new ConsoleInputReadEventArgs(curOutput + "\r\n"));
                 }
             }
             while (!stdOutput.EndOfStream);
