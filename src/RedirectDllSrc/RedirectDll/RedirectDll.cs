@@ -201,7 +201,7 @@ namespace RedirectDll
         internal void Reset()
         {
             Stop();
-            Thread.Sleep((int)Constants.RESET_TM);
+            Thread.Sleep(Constants.RESET_TM);
             
             OnStdOutputData = null;
             OnStdErrorData = null;
@@ -233,7 +233,7 @@ namespace RedirectDll
             stdOutputStop = false;
             stdErrorStop = false;
 
-            Thread.Sleep((int)Constants.STOP_TM);
+            Thread.Sleep(Constants.STOP_TM);
 
             stdOutputMsgQueue.Clear();
             stdErrorMsgQueue.Clear();
@@ -471,7 +471,7 @@ namespace RedirectDll
         public void Reset()
         {
             Stop();
-            Thread.Sleep((int)Constants.RESET_TM);
+            Thread.Sleep(Constants.RESET_TM);
             cmdList.Clear();
             OnStdOutputData = null;
             OnStdErrorData = null;
@@ -504,7 +504,7 @@ namespace RedirectDll
             stdOutputStop = false;
             stdErrorStop = false;
 
-            Thread.Sleep((int)Constants.STOP_TM);
+            Thread.Sleep(Constants.STOP_TM);
 
             stdOutputMsgQueue.Clear();
             stdErrorMsgQueue.Clear();
@@ -565,7 +565,7 @@ namespace RedirectDll
             s_stdOutputPrtEvent.Set();
             s_stdOutputStop = true;
 
-            Thread.Sleep((int)Constants.STOP_TM);
+            Thread.Sleep(Constants.STOP_TM);
 
             s_stdOutputMsgQueue.Clear();
         }
